@@ -225,8 +225,9 @@ namespace WindowsGame1
             }
             oldState = keyboard;
 
-            // Moves the unclamped offset. The clamp shows up in TDX/TDY on the next Update.
-            if (!pcStop)
+            // Moves the unclamped offset once the round has started. The clamp shows up in TDX/TDY
+            // on the next Update.
+            if (!pcStop && enter == 1)
             {
                 switch (Dir)
                 {
@@ -260,7 +261,7 @@ namespace WindowsGame1
 
             // Two Random objects created together can share a time-based seed and give equal
             // sequences. An acorn scores 10 and dust costs 5. The score can go negative.
-            if (collide(mySpriteTexture, position1, eat, position2) && col == true && times > 0)
+            if (collide(mySpriteTexture, position1, eat, position2) && col == true && times > 0 && enter == 1)
             {
                 count = count + 10;
                 ohya = true;
@@ -275,7 +276,7 @@ namespace WindowsGame1
                 dy = RX.Next(0, ScreenHeight - dust.Height);
             }
 
-            if (collide(mySpriteTexture, position1, dust, position3) && col2 == true && times > 0)
+            if (collide(mySpriteTexture, position1, dust, position3) && col2 == true && times > 0 && enter == 1)
             {
                 count = count - 5;
                 ohno = true;

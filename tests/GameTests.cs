@@ -102,6 +102,14 @@ namespace WindowsGame1.Tests
 
             game.timeup(null, null);
             Assert.Equal(60, Get(game, "times"));
+            // Nothing walks or scores on the title screen, even once the items are placed.
+            Set(game, "col", true);
+            Place(game, 450, 230, 0, 500);
+            Press(Keys.Right);
+            Call(game, "Update");
+            Call(game, "Update");
+            Assert.Equal((0, 0), ((int)Get(game, "Offset_X"), (int)Get(game, "count")));
+            Press();
             Call(game, "Draw");
             Assert.Equal(StartColour, Pixel(game, 500, 300));
         }
