@@ -33,8 +33,8 @@ namespace WindowsGame1
 
 
         /// <summary>
-        /// Requested walk offset from the window centre. It keeps growing while the player walks
-        /// into a wall; TDX/TDY hold the clamped copy.
+        /// Walk offset from the window centre. Update keeps it at the walls; TDX/TDY hold the
+        /// clamped copy that is drawn.
         /// </summary>
         int Offset_X = 0;
         int Offset_Y = 0;
@@ -174,6 +174,9 @@ namespace WindowsGame1
             if (Window.ClientBounds.Height / 2 - pcH / 2 + TDY <= 0)
                 TDY = -Window.ClientBounds.Height / 2 + pcH / 2;
 
+            Offset_X = TDX;
+            Offset_Y = TDY;
+
             if (GamePad.GetState(PlayerIndex.One).Buttons.Back == ButtonState.Pressed)
                 Exit();
 
@@ -225,8 +228,8 @@ namespace WindowsGame1
             }
             oldState = keyboard;
 
-            // Moves the unclamped offset once the round has started. The clamp shows up in TDX/TDY
-            // on the next Update.
+            // Moves the offset once the round has started. The clamp shows up in TDX/TDY on the
+            // next Update.
             if (!pcStop && enter == 1)
             {
                 switch (Dir)

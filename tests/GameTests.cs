@@ -172,6 +172,11 @@ namespace WindowsGame1.Tests
             Set(game, "Offset_Y", 5000);
             Call(game, "Update");
             Assert.Equal((450, 230), ((int)Get(game, "TDX"), (int)Get(game, "TDY")));
+            // Turning back from the wall moves at once.
+            Press(Keys.Left);
+            Call(game, "Update");
+            Call(game, "Update");
+            Assert.Equal(448, Get(game, "TDX"));
             Set(game, "Offset_X", -5000);
             Set(game, "Offset_Y", -5000);
             Call(game, "Update");
