@@ -435,9 +435,7 @@ namespace WindowsGame1
 
                     Vector2 endpos = new Vector2(400, 300);          //結束分數位置
                     String endext = String.Format("Score:" + count.ToString());    //轉字串
-                    // The origin is measured from the countdown text, not the score text, so the
-                    // final score is not centred on endpos.
-                    Vector2 endOrigin = Font1.MeasureString(MyText) / 2;     //顯示文字起始位置
+                    Vector2 endOrigin = Font1.MeasureString(endext) / 2;     //顯示文字起始位置
                     spriteBatch.DrawString(Font1, endext, endpos, Color.Tomato, 0, endOrigin, 3f, SpriteEffects.None, 0);
 
                     time.Stop();//停止計時器
@@ -456,15 +454,15 @@ namespace WindowsGame1
 
 
         /// <summary>
-        /// Uses pcW/pcH for the body's size instead of body's texture. For the acorn-dust check
-        /// this treats the acorn as a character-sized box.
+        /// The character's texture is the whole sheet, so its box is one frame (pcW/pcH); any other
+        /// body uses its texture's size.
         /// </summary>
         public bool collide(Texture2D body, Vector2 bodyPos, Texture2D target, Vector2 targetPos)
         {
 
-            if (bodyPos.X + pcW > targetPos.X &&                   // 第一次碰撞偵測:不會超出左邊，以及超出右邊時
+            if (bodyPos.X + (body == mySpriteTexture ? pcW : body.Width) > targetPos.X &&                   // 第一次碰撞偵測:不會超出左邊，以及超出右邊時
                 bodyPos.X < targetPos.X + target.Width &&
-                bodyPos.Y + pcH > targetPos.Y &&     // 第二次碰撞偵測
+                bodyPos.Y + (body == mySpriteTexture ? pcH : body.Height) > targetPos.Y &&     // 第二次碰撞偵測
                 bodyPos.Y < targetPos.Y + target.Height)
             {
                 return true;
