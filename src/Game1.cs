@@ -406,8 +406,6 @@ namespace WindowsGame1
                 {
                     spriteBatch.Draw(no, no_rec, Color.White);
                 }
-                Vector2 position1 = new Vector2(Window.ClientBounds.Width / 2 - pcW / 2 + TDX, Window.ClientBounds.Height / 2 - pcH / 2 + TDY);
-                Vector2 position2 = new Vector2(ex, ey);
 
 
 
