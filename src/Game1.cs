@@ -410,7 +410,7 @@ namespace WindowsGame1
 
 
                 Vector2 Fontpos = new Vector2(600, 32);          //計時時間位置
-                String MyText = String.Format(times.ToString());    //轉字串
+                String MyText = times.ToString();    //轉字串
                 Vector2 FontOrigin = Font1.MeasureString(MyText) / 2;     //顯示文字起始位置
                 // The origin is half the text size, so Fontpos marks the centre of the text rather
                 // than its top-left corner.
@@ -418,7 +418,7 @@ namespace WindowsGame1
 
 
                 Vector2 Fonpos = new Vector2(150, 32);          //計分位置
-                String Myext = String.Format("Score:" + count.ToString());    //轉字串
+                String Myext = "Score:" + count.ToString();    //轉字串
                 Vector2 FonOrigin = Font1.MeasureString(Myext) / 2;     //顯示文字起始位置
                 spriteBatch.DrawString(Font1, Myext, Fonpos, Color.Red, 0, FonOrigin, 2f, SpriteEffects.None, 0);
 
@@ -432,7 +432,7 @@ namespace WindowsGame1
                     spriteBatch.Draw(stop, starts, Color.White);
 
                     Vector2 endpos = new Vector2(400, 300);          //結束分數位置
-                    String endext = String.Format("Score:" + count.ToString());    //轉字串
+                    String endext = "Score:" + count.ToString();    //轉字串
                     Vector2 endOrigin = Font1.MeasureString(endext) / 2;     //顯示文字起始位置
                     spriteBatch.DrawString(Font1, endext, endpos, Color.Tomato, 0, endOrigin, 3f, SpriteEffects.None, 0);
 
