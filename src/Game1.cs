@@ -409,18 +409,18 @@ namespace WindowsGame1
 
 
 
-                Vector2 Fontpos = new Vector2(600, 32);          //計時時間位置
-                String MyText = times.ToString();    //轉字串
-                Vector2 FontOrigin = Font1.MeasureString(MyText) / 2;     //顯示文字起始位置
-                // The origin is half the text size, so Fontpos marks the centre of the text rather
+                Vector2 timepos = new Vector2(600, 32);          //計時時間位置
+                String timetext = times.ToString();    //轉字串
+                Vector2 timeOrigin = Font1.MeasureString(timetext) / 2;     //顯示文字起始位置
+                // The origin is half the text size, so timepos marks the centre of the text rather
                 // than its top-left corner.
-                spriteBatch.DrawString(Font1, MyText, Fontpos, Color.Red, 0, FontOrigin, 1.5f, SpriteEffects.None, 0);
+                spriteBatch.DrawString(Font1, timetext, timepos, Color.Red, 0, timeOrigin, 1.5f, SpriteEffects.None, 0);
 
 
-                Vector2 Fonpos = new Vector2(150, 32);          //計分位置
-                String Myext = "Score:" + count.ToString();    //轉字串
-                Vector2 FonOrigin = Font1.MeasureString(Myext) / 2;     //顯示文字起始位置
-                spriteBatch.DrawString(Font1, Myext, Fonpos, Color.Red, 0, FonOrigin, 2f, SpriteEffects.None, 0);
+                Vector2 scorepos = new Vector2(150, 32);          //計分位置
+                String scoretext = "Score:" + count.ToString();    //轉字串
+                Vector2 scoreOrigin = Font1.MeasureString(scoretext) / 2;     //顯示文字起始位置
+                spriteBatch.DrawString(Font1, scoretext, scorepos, Color.Red, 0, scoreOrigin, 2f, SpriteEffects.None, 0);
 
 
 
@@ -432,9 +432,9 @@ namespace WindowsGame1
                     spriteBatch.Draw(stop, starts, Color.White);
 
                     Vector2 endpos = new Vector2(400, 300);          //結束分數位置
-                    String endext = "Score:" + count.ToString();    //轉字串
-                    Vector2 endOrigin = Font1.MeasureString(endext) / 2;     //顯示文字起始位置
-                    spriteBatch.DrawString(Font1, endext, endpos, Color.Tomato, 0, endOrigin, 3f, SpriteEffects.None, 0);
+                    String endtext = "Score:" + count.ToString();    //轉字串
+                    Vector2 endOrigin = Font1.MeasureString(endtext) / 2;     //顯示文字起始位置
+                    spriteBatch.DrawString(Font1, endtext, endpos, Color.Tomato, 0, endOrigin, 3f, SpriteEffects.None, 0);
 
                     time.Stop();//停止計時器
                     timeout.Stop();
