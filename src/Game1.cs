@@ -363,7 +363,7 @@ namespace WindowsGame1
             int ScreenWidth = graphics.GraphicsDevice.Viewport.Width;
             int ScreenHeight = graphics.GraphicsDevice.Viewport.Height;
 
-            Vector2 starts = new Vector2(0, 0);// Start背景起始位置座標
+            Vector2 starts = Vector2.Zero;// Start背景起始位置座標
 
             if (enter == 0)
                 spriteBatch.Draw(start, starts, Color.White);
