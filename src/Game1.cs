@@ -386,7 +386,7 @@ namespace WindowsGame1
                 Rectangle rec = new Rectangle(Window.ClientBounds.Width / 2 - pcW / 2 + TDX, Window.ClientBounds.Height / 2 - pcH / 2 + TDY, pcW, pcH);
                 // The "ya"/"no" reaction is drawn just above the character's head, using the "no"
                 // texture's size for both images.
-                Rectangle no_rec = new Rectangle(Window.ClientBounds.Width / 2 - pcW / 2 + TDX, Window.ClientBounds.Height / 2 - pcH / 2 + TDY - no.Height, no.Width, no.Height);
+                Rectangle reaction_rec = new Rectangle(Window.ClientBounds.Width / 2 - pcW / 2 + TDX, Window.ClientBounds.Height / 2 - pcH / 2 + TDY - no.Height, no.Width, no.Height);
 
                 Rectangle drawrec = new Rectangle(ex, ey, eat.Width, eat.Height);
                 spriteBatch.Draw(eat, drawrec, Color.White);
@@ -400,11 +400,11 @@ namespace WindowsGame1
 
                 if (ohya == true)
                 {
-                    spriteBatch.Draw(ya, no_rec, Color.White);
+                    spriteBatch.Draw(ya, reaction_rec, Color.White);
                 }
                 if (ohno == true)
                 {
-                    spriteBatch.Draw(no, no_rec, Color.White);
+                    spriteBatch.Draw(no, reaction_rec, Color.White);
                 }
 
 
