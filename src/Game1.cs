@@ -97,17 +97,17 @@ namespace WindowsGame1
             //*************************取出角色圖中每幀區域**********************************
 
             //计时器的使用
-            time.Elapsed += new ElapsedEventHandler(theout);
+            itemTimer.Elapsed += new ElapsedEventHandler(moveItems);
             // Fires every 10 s and moves both items. It runs on a thread pool thread, not the game
             // loop.
-            time.AutoReset = true;//是否继续计时，根据实际需求，不刷新的话，填false
-            time.Enabled = true;//启用定时器，启用后开始倒时
+            itemTimer.AutoReset = true;//是否继续计时，根据实际需求，不刷新的话，填false
+            itemTimer.Enabled = true;//启用定时器，启用后开始倒时
 
             
             // Fires every second. It counts down only after Enter has been pressed.
-            timeout.Elapsed += new ElapsedEventHandler(timeup);
-            timeout.AutoReset = true;//是否继续计时，根据实际需求，不刷新的话，填false
-            timeout.Enabled = true;//启用定时器，启用后开始倒时
+            countdownTimer.Elapsed += new ElapsedEventHandler(countDown);
+            countdownTimer.AutoReset = true;//是否继续计时，根据实际需求，不刷新的话，填false
+            countdownTimer.Enabled = true;//启用定时器，启用后开始倒时
 
         }
 
@@ -322,7 +322,7 @@ namespace WindowsGame1
         /// Runs off the game thread. Its writes to ex/ey/dx/dy can interleave with the collision
         /// checks in Update.
         /// </summary>
-        public void theout(Object source, ElapsedEventArgs e)
+        public void moveItems(Object source, ElapsedEventArgs e)
         {
             int ScreenWidth = graphics.GraphicsDevice.Viewport.Width;
             int ScreenHeight = graphics.GraphicsDevice.Viewport.Height;
@@ -342,15 +342,15 @@ namespace WindowsGame1
         /// Remaining seconds. It is decremented on a timer thread and read in Update and Draw.
         /// </summary>
         int times = 60;
-        System.Timers.Timer time = new System.Timers.Timer(10000);
-        public void timeup(Object source, ElapsedEventArgs e)
+        System.Timers.Timer itemTimer = new System.Timers.Timer(10000);
+        public void countDown(Object source, ElapsedEventArgs e)
         {
             if (enter == 1)
                 times--;
         }
 
 
-        System.Timers.Timer timeout = new System.Timers.Timer(1000);
+        System.Timers.Timer countdownTimer = new System.Timers.Timer(1000);
 
 
 
@@ -436,8 +436,8 @@ namespace WindowsGame1
                     Vector2 endOrigin = Font1.MeasureString(endtext) / 2;     //顯示文字起始位置
                     spriteBatch.DrawString(Font1, endtext, endpos, Color.Tomato, 0, endOrigin, 3f, SpriteEffects.None, 0);
 
-                    time.Stop();//停止計時器
-                    timeout.Stop();
+                    itemTimer.Stop();//停止計時器
+                    countdownTimer.Stop();
                 }
 
             }

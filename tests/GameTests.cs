@@ -65,7 +65,7 @@ namespace WindowsGame1.Tests
             var game = new Game1();
             game.RunOneFrame();
             if (!timers)
-                foreach (var timer in new[] { "time", "timeout" })
+                foreach (var timer in new[] { "itemTimer", "countdownTimer" })
                     Timer(game, timer).Interval = int.MaxValue;
             if (enter)
             {
@@ -100,7 +100,7 @@ namespace WindowsGame1.Tests
             Assert.Equal(MediaState.Playing, MediaPlayer.State);
             Assert.True(MediaPlayer.IsRepeating);
 
-            game.timeup(null, null);
+            game.countDown(null, null);
             Assert.Equal(60, Get(game, "times"));
             // Nothing walks or scores on the title screen, even once the items are placed.
             Set(game, "col", true);
@@ -130,10 +130,10 @@ namespace WindowsGame1.Tests
             var deadline = DateTime.Now.AddSeconds(3);
             while ((int)Get(game, "times") == 60 && DateTime.Now < deadline)
                 Thread.Sleep(50);
-            Timer(game, "timeout").Interval = int.MaxValue;
+            Timer(game, "countdownTimer").Interval = int.MaxValue;
             int times = (int)Get(game, "times");
             Assert.True(times < 60);
-            game.timeup(null, null);
+            game.countDown(null, null);
             Assert.Equal(times - 1, Get(game, "times"));
         }
 
@@ -200,12 +200,12 @@ namespace WindowsGame1.Tests
             var deadline = DateTime.Now.AddSeconds(12);
             while (!(bool)Get(game, "col") && DateTime.Now < deadline)
                 Thread.Sleep(100);
-            Timer(game, "time").Stop();
+            Timer(game, "itemTimer").Stop();
             Assert.True((bool)Get(game, "col"));
             Assert.True((bool)Get(game, "col2"));
             for (int i = 0; i < 20; i++)
             {
-                game.theout(null, null);
+                game.moveItems(null, null);
                 Assert.InRange((int)Get(game, "ex"), 0, 1000 - 40);
                 Assert.InRange((int)Get(game, "ey"), 0, 600 - 40);
                 Assert.InRange((int)Get(game, "dx"), 0, 1000 - 40);
@@ -253,8 +253,8 @@ namespace WindowsGame1.Tests
             Assert.Equal(0, Get(game, "TDX"));
 
             Call(game, "Draw");
-            Assert.False(Timer(game, "time").Enabled);
-            Assert.False(Timer(game, "timeout").Enabled);
+            Assert.False(Timer(game, "itemTimer").Enabled);
+            Assert.False(Timer(game, "countdownTimer").Enabled);
             Assert.Equal(MediaState.Stopped, MediaPlayer.State);
             Assert.Equal(StopColour, Pixel(game, 10, 10));
         }
